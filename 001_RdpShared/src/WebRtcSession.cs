@@ -11,7 +11,7 @@ namespace Rdp.Shared;
 /// Wraps a SIPSorcery RTCPeerConnection and exposes byte-oriented data channels
 /// (control, files, input), negotiated via SDP and ICE candidates exchanged over a signaling channel.
 /// </summary>
-public class WebRtcSession
+public class WebRtcSession : IFileChannel
 {
     private RTCPeerConnection? _pc;
     private readonly SignalingClient _signaling;

@@ -208,6 +208,7 @@ namespace RdpApp
         private void HandleCancel(JsonElement j)
         {
             Status?.Invoke("Transfer cancelled by the other side.");
+            _cancelOut = true;
             try { _inStream?.Dispose(); if (_inPartPath != null && File.Exists(_inPartPath)) File.Delete(_inPartPath); } catch { }
             ResetIncoming(); Finished?.Invoke();
         }

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Shared;
+using Rdp.Shared;
 using MsCrypto = System.Security.Cryptography;
 using System.IO;
 using System.Linq;
@@ -71,7 +71,7 @@ internal static class UpdateCommon
     // Accepts "4.051.017.0020", "57230", "1.7.24". A purely numeric form is
     // taken as is; the dotted form falls back to major.minor.patch.build
     // with each field given a fixed width of four digits so that "1.7.9"
-    // sorts below "1.7.10".
+    // sorts below "1.7.10"; missing trailing fields count as 0.
     internal static long ParseVersion(string v)
     {
         if (string.IsNullOrWhiteSpace(v)) return 0;
@@ -80,7 +80,7 @@ internal static class UpdateCommon
         if (long.TryParse(v, out var flat)) return flat;
         var parts = v.Split('.');
         long acc = 0;
-        foreach (var p in parts.Take(4))
+        foreach (var p in parts.Concat(Enumerable.Repeat("0", 4)).Take(4))
         {
             acc *= 10000;
             // Only a field's leading digits count: "24-beta" gives 24, and "rc1" or an empty field
