@@ -56,7 +56,7 @@ public class FileTransferTests : IDisposable
     [Fact]
     public async Task DeclinedOfferWritesNothing()
     {
-        _receiver.ChooseSavePath = (name, size) => null;
+        _receiver.ChooseSavePath = (name, size) => null!;
         await _sender.SendFileAsync(Source());
         Assert.Empty(Saved);
         Assert.Contains("sender: Transfer of source.bin was declined or timed out.", _log);
