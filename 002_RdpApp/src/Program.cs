@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using SIPSorcery.Net;
 
@@ -6,11 +7,21 @@ namespace RdpApp;
 
 internal static class Program
 {
-    private const string Usage = "usage: RdpApp <signaling-url> <peer-id> [--offer] [--turn <url> <user> <password>]";
+    private const string Usage = "usage: RdpApp <signaling-url> <peer-id> [--offer] [--turn <url> <user> <password>]\n" +
+                                 "       RdpApp --selftest-ft\n" +
+                                 "       RdpApp --verify-update <manifest.json> <payload-file> [<device-id>]";
     private const string Commands = "commands: send <path> | cancel | text <message> | input <message> | quit";
 
     internal static async Task<int> Main(string[] args)
     {
+        if (args is ["--selftest-ft"])
+        {
+            var (pass, log) = await FileTransferSelfTest.RunAsync();
+            Console.Write(log);
+            return pass ? 0 : 1;
+        }
+        if (args is ["--verify-update", var manifestPath, var payloadPath, ..] && args.Length <= 4)
+            return VerifyUpdate(manifestPath, payloadPath, args.Length > 3 ? args[3] : Environment.MachineName);
         var turn = Array.IndexOf(args, "--turn");
         if (args.Length < 2 || args[0].StartsWith("--") || (turn >= 0 && turn + 3 >= args.Length))
         {
@@ -115,5 +126,48 @@ internal static class Program
         await signaling.DisposeAsync();
         await signalingClosed.Task;
         return 0;
+    }
+
+    /// <summary>
+    /// The update check in the order UpdateCommon gives: manifest, version, rollout gate, payload
+    /// verification, then the state saved. Downloads, installs and swaps nothing.
+    /// </summary>
+    private static int VerifyUpdate(string manifestPath, string payloadPath, string deviceId)
+    {
+        UpdateCommon.Manifest? manifest;
+        try
+        {
+            manifest = UpdateCommon.ParseManifest(File.ReadAllText(manifestPath));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return Report(1, $"Cannot read the manifest {manifestPath}: {ex.Message}");
+        }
+        if (manifest == null) return Report(1, $"The manifest {manifestPath} holds no manifest (JSON null).");
+
+        var state = UpdateCommon.LoadState();
+        var current = state.CurrentVersion ?? typeof(Program).Assembly.GetName().Version?.ToString() ?? "";
+        if (UpdateCommon.ParseVersion(manifest.Latest) <= UpdateCommon.ParseVersion(current))
+            return Report(0, $"Up to date: current {current}, latest {manifest.Latest}.");
+        var (allowed, reason) = UpdateCommon.RolloutAllows(manifest, deviceId);
+        if (!allowed) return Report(0, $"Update {manifest.Latest} is not for device {deviceId} yet: {reason}.");
+        Report(0, $"Update {manifest.Latest} over {current} for device {deviceId}: {reason}.");
+
+        var result = UpdateCommon.VerifyPayload(payloadPath, manifest.Sha256, manifest.Size);
+        var outcome = result.Ok ? "verified" : "failed";
+        state.LastResult = outcome;
+        state.LastDetail = result.Detail;
+        state.LastAttemptUtc = DateTime.UtcNow.ToString("o");
+        state.History.Add($"{state.LastAttemptUtc} {manifest.Latest} {outcome}: {result.Detail}");
+        UpdateCommon.SaveState(state);
+        return Report(result.Ok ? 0 : 1, $"Payload {payloadPath} {outcome}: {result.Detail}");
+    }
+
+    /// <summary>Prints one step of the update check and writes it to the update log.</summary>
+    private static int Report(int exitCode, string message)
+    {
+        Console.WriteLine(message);
+        UpdateCommon.Log(message);
+        return exitCode;
     }
 }

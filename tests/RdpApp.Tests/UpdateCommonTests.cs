@@ -74,4 +74,16 @@ public class UpdateCommonTests : IDisposable
         File.WriteAllText(StatePath, "{ not json");
         Assert.Null(LoadState().CurrentVersion);
     }
+
+    [Fact]
+    public async Task VerifyUpdateCommandRefusesAnUnsignedPayloadAndSavesTheFailure()
+    {
+        var payload = Path.Combine(_dir, "payload.bin");
+        File.WriteAllBytes(payload, RandomNumberGenerator.GetBytes(1000));
+        var manifest = Path.Combine(_dir, "manifest.json");
+        File.WriteAllText(manifest, $$"""{"latest":"9.0","sha256":"{{Sha256File(payload)}}","size":1000}""");
+        Assert.Equal(1, await Program.Main(["--verify-update", manifest, payload, "pc-42"]));
+        var state = LoadState();
+        Assert.Equal(("failed", "file is not Authenticode-signed"), (state.LastResult, state.LastDetail));
+    }
 }
