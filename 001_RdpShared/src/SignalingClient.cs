@@ -72,10 +72,14 @@ public class SignalingClient : IAsyncDisposable
                 // Decoding waits for the whole message so a multi-byte UTF-8 character split
                 // across frames is not broken.
                 var json = Encoding.UTF8.GetString(ms.ToArray());
-                var obj = JsonNode.Parse(json)?.AsObject();
-                // A JSON value that is not an object makes AsObject throw, which neither catch
-                // clause handles.
-                if (obj != null) MessageReceived?.Invoke(obj);
+                // A message that is not a JSON object, or a handler that throws, costs that message
+                // only; the loop goes on receiving.
+                try
+                {
+                    var obj = JsonNode.Parse(json)?.AsObject();
+                    if (obj != null) MessageReceived?.Invoke(obj);
+                }
+                catch (Exception) { }
             }
         }
         catch (OperationCanceledException) { }
@@ -90,14 +94,13 @@ public class SignalingClient : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        // Cancelling first stops the receive loop and any pending send before the close handshake.
-        _cts.Cancel();
+        // The close handshake goes first, since cancelling the pending receive would abort the
+        // socket; the receive loop then ends on the server's close frame.
         if (_ws.State == WebSocketState.Open)
         {
-            // Uses CancellationToken.None because the shared token is already cancelled and would
-            // abort the close.
             try { await _ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None); } catch { }
         }
+        _cts.Cancel();
         _ws.Dispose();
     }
 }

@@ -68,6 +68,8 @@ namespace RdpApp
             // Result is read only when the accept task itself finished first, so it never blocks.
             if (done != _acceptTcs.Task || !_acceptTcs.Task.Result)
             {
+                // A timeout or a cancel is sent on, so a receiver that accepts late drops its file.
+                if (done != _acceptTcs.Task || _cancelOut) SendJson(CANCEL, new { id, reason = "cancelled by sender" });
                 Status?.Invoke("Transfer of " + info.Name + " was declined or timed out.");
                 Finished?.Invoke(); return;
             }
@@ -141,6 +143,8 @@ namespace RdpApp
 
         private void HandleOffer(JsonElement j)
         {
+            // A new offer replaces an incoming transfer still open; its partial file is dropped.
+            try { _inStream?.Dispose(); if (_inPartPath != null && File.Exists(_inPartPath)) File.Delete(_inPartPath); } catch { }
             _inId = j.GetProperty("id").GetInt32();
             _inName = j.GetProperty("name").GetString();
             _inSize = j.GetProperty("size").GetInt64();
@@ -158,7 +162,9 @@ namespace RdpApp
             // matches.
             _inPartPath = dst + ".part";
             _inReceived = 0;
-            _inStream = new FileStream(_inPartPath, FileMode.Create, FileAccess.Write, FileShare.None);
+            // A save location that cannot be opened declines the offer, so the sender stops waiting.
+            try { _inStream = new FileStream(_inPartPath, FileMode.Create, FileAccess.Write, FileShare.None); }
+            catch { SendJson(REJECT, new { id = _inId, reason = "cannot save" }); ResetIncoming(); throw; }
             SendJson(ACCEPT, new { id = _inId });
             Status?.Invoke($"Receiving {_inName} ({Human(_inSize)})…");
         }

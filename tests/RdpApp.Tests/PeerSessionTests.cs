@@ -98,4 +98,22 @@ public class PeerSessionTests : IDisposable
         answerer.Type("quit");
         Assert.Equal(0, await answerer.Exit);
     }
+
+    [Fact]
+    public async Task SignalingKeepsReceivingAfterAHandlerThrows()
+    {
+        var address = await _serverAddress.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        await using SignalingClient receiver = new(), sender = new();
+        var received = new BlockingCollection<int>();
+        receiver.MessageReceived += message =>
+        {
+            received.Add(message["payload"]!["n"]!.GetValue<int>());
+            if (received.Count == 1) throw new InvalidOperationException("handler fault");
+        };
+        await receiver.ConnectAsync($"ws://{address}/?id=receiver");
+        await sender.ConnectAsync($"ws://{address}/?id=sender");
+        foreach (var n in new[] { 1, 2 }) await sender.SendAsync(new { type = "signal", target = "receiver", payload = new { n } });
+        Assert.True(received.TryTake(out _, 20_000) && received.TryTake(out var second, 20_000) && second == 2);
+        Assert.True(receiver.IsConnected);
+    }
 }
