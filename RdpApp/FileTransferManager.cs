@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 
@@ -227,8 +228,8 @@ namespace RdpApp
 
         private void SendJson(byte type, object payload)
         {
-            var body = System.Text.Json.JsonSerializer.Serialize(payload);
-            var bytes = System.Text.Encoding.UTF8.GetBytes(body);
+            var body = JsonSerializer.Serialize(payload);
+            var bytes = Encoding.UTF8.GetBytes(body);
             var msg = new byte[1 + bytes.Length];
             msg[0] = type; Buffer.BlockCopy(bytes, 0, msg, 1, bytes.Length);
             _session.SendFile(msg);
@@ -236,7 +237,7 @@ namespace RdpApp
 
         private static JsonElement ReadJson(byte[] data)
         {
-            var str = System.Text.Encoding.UTF8.GetString(data, 1, data.Length - 1);
+            var str = Encoding.UTF8.GetString(data, 1, data.Length - 1);
             return JsonDocument.Parse(str).RootElement;
         }
 

@@ -84,7 +84,7 @@ namespace RdpApp
 
             // Control frame: 13 header bytes plus 262144 data bytes is 262157, which must be
             // refused by the 262144 cap.
-            int oldFrame = 1 + 4 + 8 + 262144; // old 256 KiB chunk frame size
+            int oldFrame = 1 + 4 + 8 + MaxMessage; // old 256 KiB chunk frame size
             int newFrame = 1 + 4 + 8 + 16384; // new 16 KiB chunk frame size
             bool oldRejected;
             {

@@ -105,7 +105,7 @@ internal static class UpdateCommon
     /// of formatting.
     /// </summary>
     internal static string NormalizeThumb(string? t) =>
-        new((t ?? "").Where(char.IsLetterOrDigit).ToArray().Select(char.ToUpperInvariant).ToArray());
+        new((t ?? "").Where(char.IsLetterOrDigit).Select(char.ToUpperInvariant).ToArray());
 
     // Pinned publisher list, built into the binary rather than read from the
     // manifest, so a rewritten manifest cannot introduce a new signer.
@@ -327,7 +327,7 @@ internal static class UpdateCommon
         // enabled-for-all match, it falls through to "not yet enabled".
         if (r.Percent > 0 && !string.IsNullOrEmpty(deviceId))
         {
-            var hash = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(deviceId));
+            var hash = MsCrypto.SHA256.HashData(Encoding.UTF8.GetBytes(deviceId));
             // Reads the first four hash bytes in machine byte order (little-endian on Windows) and
             // reduces them to a bucket from 0 to 99. A Percent of 100 or more therefore admits
             // every device that has an id.
